@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -296,7 +297,6 @@ namespace melteVia
         void TabDBGefundenWeiter (object sender, RoutedEventArgs e)
         {
             input_SuperUserName.Text = input_SuperUserName.Text.Trim ();
-            input_SuperUserPwd.Password = input_SuperUserPwd.Password.Trim ();
 
             if ( string.IsNullOrWhiteSpace (input_SuperUserName.Text) )
             {
@@ -322,7 +322,7 @@ namespace melteVia
                 tempServerAddr = "localhost";
             }
 
-            var conStr = "Host=" + tempServerAddr + ";Port=" + ServerPort + ";Username=" + input_SuperUserName.Text + ";Password=" + input_SuperUserPwd.Password;
+            var conStr = new NpgsqlConnectionStringBuilder ("Host=" + tempServerAddr + ";Port=" + ServerPort) { Username = input_SuperUserName.Text, Password = input_SuperUserPwd.Password }.ConnectionString;
 
             try
             {
@@ -369,7 +369,7 @@ namespace melteVia
             }
 
             SuperUserName = input_SuperUserName.Text.Trim ();
-            SuperUserPwd = input_SuperUserPwd.Password.Trim ();
+            SuperUserPwd = input_SuperUserPwd.Password;
 
             // Alles ist super ...
             tabControlWizard.SelectedItem = tab_los;
@@ -527,7 +527,7 @@ namespace melteVia
 
                 var dbPasswort = (DB.Passwort ?? "").Replace ("'", "''");
 
-                using ( var conn = new NpgsqlConnection ("Host=" + ServerName + ";Port=" + ServerPort + ";Username=" + SuperUserName + ";Password=" + SuperUserPwd) ) // Verbindung zum Server (noch nicht zur DB)
+                using ( var conn = new NpgsqlConnection (new NpgsqlConnectionStringBuilder ("Host=" + ServerName + ";Port=" + ServerPort) { Username = SuperUserName, Password = SuperUserPwd }.ConnectionString) ) // Verbindung zum Server (noch nicht zur DB)
                 {
                     conn.Open ();
 
@@ -597,7 +597,7 @@ namespace melteVia
                 }
 
                 // Jetzt die yanis42-DB administrieren ==> Wir loggen uns direkt auf sie ein....
-                using ( var conn = new NpgsqlConnection ("Host =" + ServerName + ";Port=" + ServerPort + ";Username=" + SuperUserName + ";Password=" + SuperUserPwd + ";Database=yanis42") ) // Verbindung direkt zur DB -also andere Verbindung
+                using ( var conn = new NpgsqlConnection (new NpgsqlConnectionStringBuilder ("Host =" + ServerName + ";Port=" + ServerPort + ";Database=yanis42") { Username = SuperUserName, Password = SuperUserPwd }.ConnectionString) ) // Verbindung direkt zur DB -also andere Verbindung
                 {
                     conn.Open ();
 
@@ -648,7 +648,7 @@ namespace melteVia
 
         static string QuoteArgument (string value)
         {
-            return "\"" + (value ?? "").Replace ("\\", "\\\\").Replace ("\"", "\\\"") + "\"";
+            return "\"" + Regex.Replace (Regex.Replace (value ?? "", @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
         }
 
         #endregion
