@@ -204,10 +204,7 @@ namespace melteVia
             }
 
             // 1) hole den Server-Namen
-            var entries = lines[0].Split (new[]
-            {
-                ':'
-            });
+            var entries = lines[0].Split (':');
 
             var serverName = entries[0];
             serverName = serverName.Trim (); // wenn vorhanden, dann immer trimmen..
@@ -506,7 +503,7 @@ namespace melteVia
                 }
 
                 // Dann das Datenverzeichnis ablegen
-                File.WriteAllText (Path.Combine (Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) , "y42-Datenpfad.cfg"), Datenverzeichnis);
+                File.WriteAllText (Path.Combine (Environment.GetFolderPath (Environment.SpecialFolder.CommonApplicationData), "y42-Datenpfad.cfg"), Datenverzeichnis);
 
                 DoEvents ();
                 progress_daten.Value = 100.0;
@@ -597,7 +594,7 @@ namespace melteVia
                 }
 
                 // Jetzt die yanis42-DB administrieren ==> Wir loggen uns direkt auf sie ein....
-                using ( var conn = new NpgsqlConnection (new NpgsqlConnectionStringBuilder ("Host =" + ServerName + ";Port=" + ServerPort + ";Database=yanis42") { Username = SuperUserName, Password = SuperUserPwd }.ConnectionString) ) // Verbindung direkt zur DB -also andere Verbindung
+                using ( var conn = new NpgsqlConnection (new NpgsqlConnectionStringBuilder ("Host=" + ServerName + ";Port=" + ServerPort + ";Database=yanis42") { Username = SuperUserName, Password = SuperUserPwd }.ConnectionString) ) // Verbindung direkt zur DB -also andere Verbindung
                 {
                     conn.Open ();
 
