@@ -489,7 +489,7 @@ namespace melteVia
 
                     try
                     {
-                        var inhalt = Environment.MachineName + ":" + "5432";
+                        var inhalt = ServerName + ":" + ServerPort;
                         File.WriteAllText (Path.Combine (Datenverzeichnis, "y42-DB.cfg"), inhalt);
                     }
                     catch
